@@ -359,6 +359,19 @@ namespace APCSTableData39
             sheet.Range[sheet.Cells[2, 2], sheet.Cells[numRows + 1, numCols + 1]].Name = sheet.Name;
         }
 
+        private void ClearRangeNotFormulas(Excel.Worksheet sheet, string rangeName)
+        {
+            foreach (Excel.Range oCell in sheet.Range[rangeName])
+            {
+                // Formula cells are kept, as in WriteData; only values left from an earlier
+                // write are emptied.
+                if (!oCell.HasFormula)
+                {
+                    oCell.Value = null;
+                }
+            }
+        }
+
         private void WriteRowHeaders(Excel.Worksheet sheet, int numRows, string[] rowHeaders)
         {
             for (int i = 1; i <= numRows; i++)
