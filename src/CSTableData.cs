@@ -2,6 +2,7 @@ using System;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -19,12 +20,12 @@ namespace APCSTableData39
 
         //PInvoke declarations
         [DllImport("user32.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        static extern public Int64 FindWindowA(string lpClassName, Int64 lpWindowName);
+        static extern public IntPtr FindWindowA(string lpClassName, IntPtr lpWindowName);
         [DllImport("user32.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        static extern private Int64 SendMessageA(Int64 hwnd,
-                                     Int64 wMsg,
-                                     Int64 wParam,
-                                     Int64 lParam);
+        static extern private IntPtr SendMessageA(IntPtr hwnd,
+                                     uint wMsg,
+                                     IntPtr wParam,
+                                     IntPtr lParam);
 
         //Privates to store open workbooks for backend
         private List<string> needtoclose = new List<string>();
@@ -36,11 +37,11 @@ namespace APCSTableData39
         private void WakeExcel()
         {
             // Only a window of this class is messaged; when none is found nothing is sent.
-            Int64 lngWnd = FindWindowA("XLMAIN", 0);
-            if (!(lngWnd == 0))
+            IntPtr lngWnd = FindWindowA("XLMAIN", IntPtr.Zero);
+            if (!(lngWnd == IntPtr.Zero))
             {
-                Int64 wMsg = (WM_USER + 18);
-                SendMessageA(lngWnd, wMsg, 0, 0);
+                uint wMsg = (WM_USER + 18);
+                SendMessageA(lngWnd, wMsg, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
@@ -159,8 +160,9 @@ namespace APCSTableData39
             string strWkbkName = "";
 
             // objExcel must already be set by StartRun or StartIteration. Every open workbook gets
-            // AspenEndRun, including ones this class did not open.
-            foreach (Excel.Workbook objOpenWorkbook in objExcel.Workbooks)
+            // AspenEndRun, including ones this class did not open. Close shifts Excel's collection,
+            // so a copy is walked.
+            foreach (Excel.Workbook objOpenWorkbook in objExcel.Workbooks.Cast<Excel.Workbook>().ToList())
             {
                 objOpenWorkbook.Activate();
 
@@ -171,7 +173,7 @@ namespace APCSTableData39
                                                                 Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                                                                 Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                                                                 Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                    if (strResult != "")
+                    if (!string.IsNullOrEmpty(strResult))
                     {
                         // Only the last failing workbook is kept and reported, so earlier failures
                         // in the same loop are overwritten.

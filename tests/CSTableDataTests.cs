@@ -16,6 +16,7 @@ namespace APCSTableData39.Tests
         private readonly ICSTableData objHost;
         private readonly string strFile = Path.GetTempFileName();
         private readonly string strOtherFile = Path.GetTempFileName();
+        private readonly string strThirdFile = Path.GetTempFileName();
         private readonly List<string> lstCalls = new List<string>();
 
         // There is no COM here: the stand-in is handed in as the running Excel that GetExcelApp reuses.
@@ -35,6 +36,7 @@ namespace APCSTableData39.Tests
         {
             File.Delete(strFile);
             File.Delete(strOtherFile);
+            File.Delete(strThirdFile);
         }
 
         private void AddMacro(string macro, string result)
@@ -138,11 +140,12 @@ namespace APCSTableData39.Tests
             // A book open from before keeps Excel running, so FinalReleaseComObject is not reached.
             objExcel.Workbooks.Open(strOtherFile);
             objHost.StartIteration(strFile, "B1");
+            objHost.StartIteration(strThirdFile, "B2");
             lstCalls.Clear();
 
             objHost.EndRun("R7");
 
-            Assert.Equal(new[] { BookName(strOtherFile) + ":AspenEndRun(R7)", BookName(strFile) + ":AspenEndRun(R7)" }, lstCalls);
+            Assert.Equal(new[] { BookName(strOtherFile) + ":AspenEndRun(R7)", BookName(strFile) + ":AspenEndRun(R7)", BookName(strThirdFile) + ":AspenEndRun(R7)" }, lstCalls);
             Assert.Equal(1, objExcel.Workbooks.Count);
             Assert.Equal(Path.GetFullPath(strOtherFile), objExcel.ActiveWorkbook.FullName);
         }

@@ -72,8 +72,11 @@ namespace Microsoft.Office.Interop.Excel
 
         public IEnumerator GetEnumerator()
         {
-            // A copy is enumerated, so a workbook may be closed inside the loop.
-            return lstBooks.ToArray().GetEnumerator();
+            // Walked live by index, as in Excel.
+            for (int i = 0; i < lstBooks.Count; i++)
+            {
+                yield return lstBooks[i];
+            }
         }
     }
 
