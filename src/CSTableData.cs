@@ -37,11 +37,10 @@ namespace APCSTableData39
         private void WakeExcel()
         {
             // Only a window of this class is messaged; when none is found nothing is sent.
-            IntPtr lngWnd = FindWindowA("XLMAIN", IntPtr.Zero);
-            if (!(lngWnd == IntPtr.Zero))
+            IntPtr hWnd = FindWindowA("XLMAIN", IntPtr.Zero);
+            if (hWnd != IntPtr.Zero)
             {
-                uint wMsg = (WM_USER + 18);
-                SendMessageA(lngWnd, wMsg, IntPtr.Zero, IntPtr.Zero);
+                SendMessageA(hWnd, WM_USER + 18, IntPtr.Zero, IntPtr.Zero);
             }
         }
 
